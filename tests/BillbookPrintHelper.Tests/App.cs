@@ -31,7 +31,7 @@ public class CollectionsByName : ITestCollectionOrderer
 internal static class App
 {
     public static readonly string Settings;
-    public static readonly string PdfServer;
+    private static readonly string PdfServer;
     public static Thread SharedUi;
     private static readonly Lazy<BillbookPrintHelper> shared = new Lazy<BillbookPrintHelper>(() =>
     {
@@ -136,6 +136,12 @@ internal static class App
             client.GetStream().Write(bytes, 0, bytes.Length);
             return new StreamReader(client.GetStream()).ReadToEnd();
         }
+    }
+
+    /// <summary>Asks the helper to print a file that the test's own server holds at path.</summary>
+    public static string Print(string printer, string path)
+    {
+        return Http("POST", "/print", null, $"{{\"printer\":\"{printer}\",\"url\":\"{PdfServer}{path}\"}}");
     }
 
     private const string Invoice = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n" +

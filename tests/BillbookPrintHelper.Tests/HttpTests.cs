@@ -11,11 +11,6 @@ public class HttpTests
         Assert.NotNull(App.Shared);
     }
 
-    private static string Print(string printer, string url)
-    {
-        return App.Http("POST", "/print", null, $"{{\"printer\":\"{printer}\",\"url\":\"{url}\"}}");
-    }
-
     [Fact]
     public void StatusSaysOkAndThatSumatraPdfWasFound()
     {
@@ -43,28 +38,31 @@ public class HttpTests
         Directory.CreateDirectory(output);
         var before = Directory.GetFiles(output);
 
-        string reply = Print("PDF", App.PdfServer + "/invoice.pdf");
+        string reply = App.Print("PDF", "/invoice.pdf");
 
         Assert.StartsWith("HTTP/1.1 200 OK", reply);
         Assert.EndsWith("{\"status\":\"success\",\"message\":\"Print job sent successfully\"}", reply);
         Assert.NotNull(App.Wait(() => Directory.GetFiles(output).Except(before).FirstOrDefault(f =>
-            Path.GetFileName(f).StartsWith("BillBook_") && File.ReadAllText(f).StartsWith("%PDF") && File.ReadAllText(f).TrimEnd().EndsWith("%%EOF"))));
+            {
+                string printed = File.ReadAllText(f);
+                return Path.GetFileName(f).StartsWith("BillBook_") && printed.StartsWith("%PDF") && printed.TrimEnd().EndsWith("%%EOF");
+            })));
     }
 
     [Fact]
     public void PrintAnswersErrorsForMissingParametersBadDownloadsAndRefusedQueues()
     {
-        Assert.StartsWith("HTTP/1.1 400 Bad Request", Print("", App.PdfServer + "/invoice.pdf"));
+        Assert.StartsWith("HTTP/1.1 400 Bad Request", App.Print("", "/invoice.pdf"));
         Assert.EndsWith("{\"status\":\"error\",\"message\":\"Missing printer or url parameters\"}",
             App.Http("POST", "/print", null, "{\"printer\":\"PDF\"}"));
 
-        string failed = Print("PDF", App.PdfServer + "/missing.pdf");
+        string failed = App.Print("PDF", "/missing.pdf");
         Assert.StartsWith("HTTP/1.1 500", failed);
         Assert.Contains("\"message\":\"PDF download failed: ", failed);
-        Assert.EndsWith("\"message\":\"Downloaded file is empty or too small\"}", Print("PDF", App.PdfServer + "/tiny.pdf"));
-        Assert.EndsWith("\"message\":\"Downloaded file is not a valid PDF\"}", Print("PDF", App.PdfServer + "/page.html"));
+        Assert.EndsWith("\"message\":\"Downloaded file is empty or too small\"}", App.Print("PDF", "/tiny.pdf"));
+        Assert.EndsWith("\"message\":\"Downloaded file is not a valid PDF\"}", App.Print("PDF", "/page.html"));
 
-        string refused = Print("NoSuchQueue", App.PdfServer + "/invoice.pdf");
+        string refused = App.Print("NoSuchQueue", "/invoice.pdf");
         Assert.StartsWith("HTTP/1.1 500 Internal Server Error", refused);
         Assert.Contains("\"message\":\"All print methods failed.", refused);
     }

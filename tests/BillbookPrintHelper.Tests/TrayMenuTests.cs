@@ -37,7 +37,6 @@ public class TrayMenuTests
     [Fact]
     public void ManageAllowedWebsitesMovesAllowedToBlockedAndUnblocks()
     {
-        Directory.CreateDirectory(App.Settings);
         string allowedFile = Path.Combine(App.Settings, "allowed_origins.txt");
         string blockedFile = Path.Combine(App.Settings, "blocked_origins.txt");
         File.AppendAllText(allowedFile, "https://moved.example" + Environment.NewLine);
@@ -86,7 +85,7 @@ public class TrayMenuTests
 
     private Form PrintAndFindBalloon()
     {
-        App.Http("POST", "/print", null, $"{{\"printer\":\"PDF\",\"url\":\"{App.PdfServer}/invoice.pdf\"}}");
+        App.Print("PDF", "/invoice.pdf");
         return App.OnUi(app, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Invoice sent to PDF"));
     }
 
