@@ -913,6 +913,7 @@ lnk.Save";
             if (fi.Length < 100)
             {
                 SendJsonResponse(stream, "{\"status\":\"error\",\"message\":\"Downloaded file is empty or too small\"}", 500, client, origin);
+                try { File.Delete(tempFile); } catch { }
                 return;
             }
 
@@ -924,12 +925,14 @@ lnk.Save";
             if (System.Text.Encoding.ASCII.GetString(header) != "%PDF")
             {
                 SendJsonResponse(stream, "{\"status\":\"error\",\"message\":\"Downloaded file is not a valid PDF\"}", 500, client, origin);
+                try { File.Delete(tempFile); } catch { }
                 return;
             }
         }
         catch (Exception ex)
         {
             SendJsonResponse(stream, "{\"status\":\"error\",\"message\":\"PDF download failed: " + EscapeJson(ex.Message) + "\"}", 500, client, origin);
+            try { File.Delete(tempFile); } catch { }
             return;
         }
 
@@ -978,23 +981,14 @@ lnk.Save";
                 {
                     if (proc != null)
                     {
-                        proc.WaitForExit(30000);
-                        if (proc.ExitCode == 0) return "OK";
+                        if (!proc.WaitForExit(30000) || proc.ExitCode == 0) return "OK";
                     }
                 }
             }
             catch { }
         }
 
-        // Method 2: Direct Raw Spooler API
-        try
-        {
-            bool rawSuccess = SendBytesToPrinter(printerName, pdfPath);
-            if (rawSuccess) return "OK";
-        }
-        catch { }
-
-        // Method 3: Chrome headless
+        // Method 2: Chrome headless
         string chromePath = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
         if (File.Exists(chromePath))
         {
@@ -1016,15 +1010,14 @@ lnk.Save";
                 {
                     if (proc != null)
                     {
-                        proc.WaitForExit(20000);
-                        if (proc.ExitCode == 0) return "OK";
+                        if (!proc.WaitForExit(20000) || proc.ExitCode == 0) return "OK";
                     }
                 }
             }
             catch { }
         }
 
-        // Method 4: Edge headless
+        // Method 3: Edge headless
         string edgePath = @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
         if (!File.Exists(edgePath)) edgePath = @"C:\Program Files\Microsoft\Edge\Application\msedge.exe";
         if (File.Exists(edgePath))
@@ -1047,13 +1040,20 @@ lnk.Save";
                 {
                     if (proc != null)
                     {
-                        proc.WaitForExit(20000);
-                        if (proc.ExitCode == 0) return "OK";
+                        if (!proc.WaitForExit(20000) || proc.ExitCode == 0) return "OK";
                     }
                 }
             }
             catch { }
         }
+
+        // Method 4: Direct Raw Spooler API (only printers that understand PDF data print it)
+        try
+        {
+            bool rawSuccess = SendBytesToPrinter(printerName, pdfPath);
+            if (rawSuccess) return "OK";
+        }
+        catch { }
 
         // Method 5: Windows default PDF handler print verb (Adobe Reader / Edge)
         try
@@ -1168,8 +1168,9 @@ lnk.Save";
         if (colonIndex == -1) return "";
         int valueStartIndex = json.IndexOf("\"", colonIndex);
         if (valueStartIndex == -1) return "";
-        int valueEndIndex = json.IndexOf("\"", valueStartIndex + 1);
-        if (valueEndIndex == -1) return "";
-        return json.Substring(valueStartIndex + 1, valueEndIndex - valueStartIndex - 1);
+        int valueEndIndex = valueStartIndex + 1;
+        while (valueEndIndex < json.Length && json[valueEndIndex] != '"') valueEndIndex += json[valueEndIndex] == '\\' ? 2 : 1;
+        if (valueEndIndex >= json.Length) return "";
+        return System.Text.RegularExpressions.Regex.Unescape(json.Substring(valueStartIndex + 1, valueEndIndex - valueStartIndex - 1));
     }
 }

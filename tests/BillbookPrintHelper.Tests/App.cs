@@ -138,10 +138,12 @@ internal static class App
         }
     }
 
-    /// <summary>Asks the helper to print a file that the test's own server holds at path.</summary>
-    public static string Print(string printer, string path)
+    /// <summary>Asks the helper to print a file that the test's own server holds at path; escapeSlashes
+    /// writes the url as PHP's json_encode does, each "/" as "\/".</summary>
+    public static string Print(string printer, string path, bool escapeSlashes = false)
     {
-        return Http("POST", "/print", null, $"{{\"printer\":\"{printer}\",\"url\":\"{PdfServer}{path}\"}}");
+        string url = PdfServer + path;
+        return Http("POST", "/print", null, $"{{\"printer\":\"{printer}\",\"url\":\"{(escapeSlashes ? url.Replace("/", "\\/") : url)}\"}}");
     }
 
     private const string Invoice = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n" +

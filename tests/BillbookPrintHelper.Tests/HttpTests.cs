@@ -47,6 +47,7 @@ public class HttpTests
                 string printed = File.ReadAllText(f);
                 return Path.GetFileName(f).StartsWith("BillBook_") && printed.StartsWith("%PDF") && printed.TrimEnd().EndsWith("%%EOF");
             })));
+        Assert.EndsWith("{\"status\":\"success\",\"message\":\"Print job sent successfully\"}", App.Print("PDF", "/invoice.pdf", escapeSlashes: true));
     }
 
     [Fact]
