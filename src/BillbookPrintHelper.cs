@@ -184,8 +184,7 @@ internal class BillbookPrintHelper : Form
         }
 
         IntPtr hIcon = bitmap.GetHicon();
-        Icon ret = Icon.FromHandle(hIcon);
-        return ret;
+        return Icon.FromHandle(hIcon);
     }
 
     private Image CreateCircleIcon(Color color, int size)
@@ -856,8 +855,7 @@ lnk.Save";
                 }
                 else if (path == "/status" && method == "GET")
                 {
-                    string _json = $"{{\"status\":\"ok\",\"version\":\"0.2\",\"sumatraPDF\":{(string.IsNullOrEmpty(sumatraPath) ? "false" : "true")},\"tray\":true}}";
-                    SendJsonResponse(stream, _json, 200, client, origin);
+                    SendJsonResponse(stream, $"{{\"status\":\"ok\",\"version\":\"0.2\",\"sumatraPDF\":{(string.IsNullOrEmpty(sumatraPath) ? "false" : "true")},\"tray\":true}}", 200, client, origin);
                 }
                 else
                 {
@@ -922,7 +920,7 @@ lnk.Save";
             {
                 fs.Read(header, 0, 4);
             }
-            if (System.Text.Encoding.ASCII.GetString(header) != "%PDF")
+            if (Encoding.ASCII.GetString(header) != "%PDF")
             {
                 SendJsonResponse(stream, "{\"status\":\"error\",\"message\":\"Downloaded file is not a valid PDF\"}", 500, client, origin);
                 try { File.Delete(tempFile); } catch { }
@@ -1050,8 +1048,7 @@ lnk.Save";
         // Method 4: Direct Raw Spooler API (only printers that understand PDF data print it)
         try
         {
-            bool rawSuccess = SendBytesToPrinter(printerName, pdfPath);
-            if (rawSuccess) return "OK";
+            if (SendBytesToPrinter(printerName, pdfPath)) return "OK";
         }
         catch { }
 
