@@ -992,13 +992,13 @@ lnk.Save";
         {
             try
             {
-                string uniqueChromeDir = Path.Combine(Path.GetTempPath(), "BillBookChromeProfile");
-                if (!Directory.Exists(uniqueChromeDir)) Directory.CreateDirectory(uniqueChromeDir);
+                string chromeProfileDir = Path.Combine(Path.GetTempPath(), "BillBookChromeProfile");
+                if (!Directory.Exists(chromeProfileDir)) Directory.CreateDirectory(chromeProfileDir);
                 string fileUrl = "file:///" + pdfPath.Replace("\\", "/");
                 var si = new System.Diagnostics.ProcessStartInfo()
                 {
                     FileName = chromePath,
-                    Arguments = $"--headless --disable-gpu --no-sandbox --disable-extensions --user-data-dir=\"{uniqueChromeDir}\" --print-to-printer=\"{SanitizeArg(printerName)}\" \"{fileUrl}\"",
+                    Arguments = $"--headless --disable-gpu --no-sandbox --disable-extensions --user-data-dir=\"{chromeProfileDir}\" --print-to-printer=\"{SanitizeArg(printerName)}\" \"{fileUrl}\"",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -1022,13 +1022,13 @@ lnk.Save";
         {
             try
             {
-                string uniqueEdgeDir = Path.Combine(Path.GetTempPath(), "BillBookEdgeProfile");
-                if (!Directory.Exists(uniqueEdgeDir)) Directory.CreateDirectory(uniqueEdgeDir);
+                string edgeProfileDir = Path.Combine(Path.GetTempPath(), "BillBookEdgeProfile");
+                if (!Directory.Exists(edgeProfileDir)) Directory.CreateDirectory(edgeProfileDir);
                 string fileUrl = "file:///" + pdfPath.Replace("\\", "/");
                 var si = new System.Diagnostics.ProcessStartInfo()
                 {
                     FileName = edgePath,
-                    Arguments = $"--headless=old --no-sandbox --disable-gpu --user-data-dir=\"{uniqueEdgeDir}\" --print-to-printer --printer-name=\"{SanitizeArg(printerName)}\" \"{fileUrl}\"",
+                    Arguments = $"--headless=old --no-sandbox --disable-gpu --user-data-dir=\"{edgeProfileDir}\" --print-to-printer --printer-name=\"{SanitizeArg(printerName)}\" \"{fileUrl}\"",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
