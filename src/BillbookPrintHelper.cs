@@ -441,7 +441,7 @@ lnk.Save";
         SaveNotificationSettings();
     }
 
-    // ── Allow list / Blockade list ──
+    // ── Allow list / Block list ──
 
     internal static List<string> allowedOrigins = new List<string>();
     internal static List<string> blockedOrigins = new List<string>();
